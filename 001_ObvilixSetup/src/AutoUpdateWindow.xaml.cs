@@ -25,6 +25,7 @@ namespace Obvilix.Setup
             InitializeComponent();
 
             Title = Process.GetCurrentProcess().ProcessName;
+            btnClose.Content = Localize.GetString("button_close");
             // The update can launch off the UI thread, so closing the window is marshalled through
             // the Dispatcher.
             updater.OnUpdateLaunched += () => Dispatcher.Invoke(new Action(Close));

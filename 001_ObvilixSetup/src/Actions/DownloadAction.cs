@@ -38,6 +38,8 @@ namespace Obvilix.Setup.Actions
 
 		private InstallerAction Result { get; set; }
 
+		private WebClientEx Client { get; set; }
+
 		public override bool CanCancel
 		{
 			get { return true; }
@@ -140,6 +142,7 @@ namespace Obvilix.Setup.Actions
             string destFile = (string)Data["Download:" + Product.Name];
 
             WebClientEx client = new WebClientEx();
+            Client = client;
             client.DownloadProgressChanged += DownloadProgressed;
             client.DownloadCompleted += DownloadCompleted;
             client.DownloadFileAsync(Product.DownloadUrl, destFile);
@@ -153,7 +156,7 @@ namespace Obvilix.Setup.Actions
 			Text = this.ProgressText.GenerateNext(args.ReceivedSize, args.TotalSize, args.DownloadSpeed);
 			
 			if (IsCancelled)
-				((WebClientEx)sender).CancelAsync(sender);
+				Client.CancelAsync(sender);
 		}
 
 		private void DownloadCompleted(object sender, DownloadCompletedEventArgs args)

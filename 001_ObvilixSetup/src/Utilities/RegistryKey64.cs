@@ -11,6 +11,7 @@ namespace Obvilix.Setup.Utilities
     public class RegistryKey64 
     {
         public static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
+        public const uint ERROR_SUCCESS = 0;
 
         public enum RegSAM
         {

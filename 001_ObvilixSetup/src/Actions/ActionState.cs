@@ -1,0 +1,10 @@
+namespace Obvilix.Setup.Actions
+{
+	public enum ActionState
+	{
+		Waiting,
+		Running,
+		Success,
+		Failed
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Obvilix.Setup.Utilities
+{
+    public interface IObvilixLabsInterop
+    {
+        bool NeedsUpdate(string labsId, Version version);
+    }
+}
