@@ -123,6 +123,7 @@ namespace Obvilix.Setup.Tests
             InstallerAction result = Result(download);
             Assert.IsType<CompletedWithError>(result);
             Assert.Contains(Localize.GetString("user_cancel"), result.Text);
+            Assert.False(download.Paused, "A cancelled download is not retried.");
         }
     }
 }
