@@ -49,6 +49,19 @@ namespace Obvilix.Setup.Tests
             }
         }
 
+        /// <summary>
+        /// Runs ObvilixSetupUpdater.exe for a setup process that has already exited.
+        /// </summary>
+        private static void RunUpdater(string newCopy, string setup, string eventLogDir)
+        {
+            Process exited = Process.Start("true");
+            exited.WaitForExit();
+            string updater = Path.Combine(Path.GetDirectoryName(typeof(BootsyApplication).Assembly.Location), "ObvilixSetupUpdater.exe");
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", updater, exited.Id, newCopy, setup)) { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + eventLogDir;
+            Process.Start(start).WaitForExit();
+        }
+
         [Fact]
         public void UpdaterReplacesTheSetupAndRestartsIt()
         {
@@ -57,16 +70,27 @@ namespace Obvilix.Setup.Tests
             string setup = TestHost.Script(dir, "setup.sh", "exit 1");
             string newCopy = TestHost.Script(dir, "setup.new.sh", "touch \"" + mark + "\"");
             byte[] newBytes = File.ReadAllBytes(newCopy);
-            Process exited = Process.Start("true");
-            exited.WaitForExit();
 
-            string updater = Path.Combine(Path.GetDirectoryName(typeof(BootsyApplication).Assembly.Location), "ObvilixSetupUpdater.exe");
-            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", updater, exited.Id, newCopy, setup)) { UseShellExecute = false };
-            Process.Start(start).WaitForExit();
+            RunUpdater(newCopy, setup, Path.Combine(dir, "log"));
 
             Assert.Equal(newBytes, File.ReadAllBytes(setup));
             Assert.False(File.Exists(newCopy));
             TestHost.WaitFor(() => File.Exists(mark));
+        }
+
+        [Fact]
+        public void UpdaterLogsASetupThatCannotStart()
+        {
+            string dir = TestHost.TempDir();
+            string setup = Path.Combine(dir, "setup");
+            string newCopy = Path.Combine(dir, "setup.new");
+            File.WriteAllText(setup, "old");
+            File.WriteAllText(newCopy, "not a program");
+
+            RunUpdater(newCopy, setup, Path.Combine(dir, "log"));
+
+            string entry = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "log"), "*.log", SearchOption.AllDirectories)[0]);
+            Assert.Contains("Error launching updated Obvilix web setup", entry);
         }
     }
 }
