@@ -25,13 +25,13 @@ namespace Obvilix.Setup.Tests
         public void CoreSetupIsLaunchedAndItsProcessKept()
         {
             var product = new ProductInfo { Name = "Core", IsCore = true };
-            string mark = Path.Combine(_Dir, "launched");
-            _Manager.Data["FileToRun:Core"] = TestHost.Script(_Dir, "core.sh", "touch \"" + mark + "\"");
+            string mark = Path.Combine(_Dir, "ended");
+            _Manager.Data["FileToRun:Core"] = TestHost.Script(_Dir, "core.sh", "sleep 1; touch \"" + mark + "\"");
 
             Assert.IsType<CompletedSuccess>(new InstallAction(_Manager, product).Execute());
             Assert.True((bool)_Manager.Data["InstallingCore"]);
             Assert.IsType<int>(_Manager.Data[InstallAction.CoreSetupPid]);
-            TestHost.WaitFor(() => File.Exists(mark));
+            Assert.True(File.Exists(mark), "The services are restarted only after the core setup has ended.");
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace Obvilix.Setup.Tests
                 manager.Append(action);
 
             Assert.Equal(new[] { first, second }, manager.GetAllRunningActions());
+            Assert.Same(waiting, manager.GetNextAction());
 
             Assert.False(manager.IsNewActionsInserted);
             manager.Insert(0, new CompletedSuccess(manager, "inserted"));
@@ -32,6 +33,10 @@ namespace Obvilix.Setup.Tests
 
             manager.CompletePrerequisitesAction();
             Assert.Empty(manager.Completed);
+
+            ActionManager allRunning = TestHost.NewManager();
+            allRunning.Append(new CompletedSuccess(allRunning, "running") { State = ActionState.Running });
+            Assert.Null(allRunning.GetNextAction());
         }
 
         [Theory]
@@ -40,6 +45,7 @@ namespace Obvilix.Setup.Tests
         [InlineData(GB, 3 * GB, MB, "P: 1.0 of 3.0 GB at 1024.0 KB/s, 34 minutes left")]
         [InlineData(0, 10 * MB, KB, "P: 0.0 of 10.0 MB at 1024.0 bytes/s, 2.8 hours left")]
         [InlineData(2 * MB, 2 * MB, KB, "P: download complete")]
+        [InlineData(0, 0, 0, "P: Starting download...")]
         public void ProgressTextScalesTheSizesAndTellsTheTimeLeft(long received, long total, long speed, string expected)
         {
             TestHost.NewManager();

@@ -59,7 +59,7 @@ namespace Obvilix.Setup.Actions
 		{
 			var e = Pending.GetEnumerator(); // iterator
 			e.MoveNext();
-			while (e.Current.State == ActionState.Running)
+			while (e.Current != null && e.Current.State == ActionState.Running)
 				e.MoveNext();
 			return e.Current;
 		}

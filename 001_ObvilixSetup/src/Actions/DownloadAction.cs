@@ -40,6 +40,8 @@ namespace Obvilix.Setup.Actions
 
 		private WebClientEx Client { get; set; }
 
+		private Timer RetryTimer { get; set; }
+
 		public override bool CanCancel
 		{
 			get { return true; }
@@ -109,12 +111,13 @@ namespace Obvilix.Setup.Actions
 			Paused = true;
 			Progress = 0;
 			int countdown = 4 * Attempts;
-			Timer timer = new Timer (state => {
+			RetryTimer = new Timer (state => {
 				--countdown;
 				if (IsCancelled)
 				{
 					((Timer)state).Dispose ();
 					this.Result = GetCancelResult ();
+					return;
 				}
 				if (countdown == 0)
 				{ 
@@ -130,7 +133,7 @@ namespace Obvilix.Setup.Actions
 
 
 			});
-			timer.Change(1000, 1000); // unref'ed
+			RetryTimer.Change(1000, 1000);
 		}
 
 		private void StartFileDownload()

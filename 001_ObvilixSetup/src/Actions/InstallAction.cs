@@ -154,6 +154,8 @@ namespace Obvilix.Setup.Actions
 
             // This is important so Bootsy knows not to exit while CoreSetup installs
             this.Data[CoreSetupPid] = process.Id;
+            // The services are restarted once the installer has ended, not while it runs
+            process.WaitForExit();
             string success = Localize.GetString("install_launched", this.Product.Name);
             return new CompletedSuccess(Manager, success);
         }

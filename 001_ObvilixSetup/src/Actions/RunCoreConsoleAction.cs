@@ -53,6 +53,7 @@ namespace Obvilix.Setup.Actions
                 si.Arguments = string.Format("-32 \"{0}\\{1}\"", consolePath, "Obvilix Core Console.msc");
                 fccMmc.StartInfo = si;
                 fccMmc.Start();
+                fccMmc.Dispose();
 
                 string msg = Localize.GetString("install_launched", "Obvilix Core Console");
 

@@ -72,6 +72,7 @@ namespace Obvilix.Setup.Utilities
                 if (reg != null)
                 {
                     Track32BitSQLData(reg);
+                    reg.Close();
                 }
             }
             catch (Exception)
@@ -103,7 +104,7 @@ namespace Obvilix.Setup.Utilities
                     if (sqlserverkey != null)
                     {
                         RegistryKey setupkey = i_Key.OpenSubKey(instanceName.ToString() + @"\Setup");
-                        Object SqlEdition = setupkey.GetValue("Edition");
+                        Object SqlEdition = setupkey != null ? setupkey.GetValue("Edition") : null;
                         Object CurrentVersion = sqlserverkey.GetValue("CurrentVersion");
 
                         String MySqlEdition = String.Empty;
@@ -111,8 +112,12 @@ namespace Obvilix.Setup.Utilities
 
                         MySqlEdition = MySqlEdition + SqlEdition;
                         watcher.TrackCustomData("SQL Server Information", MySqlEdition + " [" + CurrentVersion.ToString() + "]");                        
+                        sqlserverkey.Close();
+                        if (setupkey != null)
+                            setupkey.Close();
                     }
                 }
+                namekey.Close();
             }
         }
 
@@ -132,7 +137,7 @@ namespace Obvilix.Setup.Utilities
                             UInt32 maxValueDataLen = 0;
 
 
-                            if (RegistryKey64.RegQueryInfoKey((UIntPtr)hKey1, out clsSubKeyName, ref cbSubKeyName, IntPtr.Zero, 0, 0, 0, out subKeyCount, out maxValueNameLen, out maxValueDataLen, 0, IntPtr.Zero) == RegistryKey64.ERROR_SUCCESS)
+                            if (RegistryKey64.RegQueryInfoKey((UIntPtr)hKey1, clsSubKeyName, ref cbSubKeyName, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out subKeyCount, out maxValueNameLen, out maxValueDataLen, IntPtr.Zero, IntPtr.Zero) == RegistryKey64.ERROR_SUCCESS)
                             {
                                 for (int idx = 0; idx < subKeyCount; idx++)
                                 {
@@ -243,8 +248,11 @@ namespace Obvilix.Setup.Utilities
                     foreach (ManagementObject anti in instances)
                     {
                         watcher.TrackCustomData("AntiVirus information", anti.GetPropertyValue("DisplayName").ToString());
+                        anti.Dispose();
                     }
                 }
+                instances.Dispose();
+                searcher.Dispose();
             }
             catch (Exception)
             {

@@ -92,7 +92,7 @@ namespace Obvilix.Setup.Utilities
         public String GenerateNext(long received, long total, long speed)
         {
             if (total == 0)
-                return Localize.GetString("download_in_progress", Name, 0);
+                return Localize.GetString("download_pending", Name, Localize.GetString("download_starting"));
 
             if (total - received == 0)
                 return Localize.GetString("download_complete_success", Name);

@@ -65,16 +65,16 @@ namespace Obvilix.Setup.Utilities
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern int RegQueryInfoKey(
             UIntPtr hkey,
-            out StringBuilder lpClass,
+            StringBuilder lpClass,
             ref uint lpcbClass,
             IntPtr lpReserved,
-            int lpcSubKeys,
-            int lpcbMaxSubKeyLen,
-            int lpcbMaxClassLen,
+            IntPtr lpcSubKeys,
+            IntPtr lpcbMaxSubKeyLen,
+            IntPtr lpcbMaxClassLen,
             out uint lpcValues,
             out uint lpcbMaxValueNameLen,
             out uint lpcbMaxValueLen,
-            int lpcbSecurityDescriptor,
+            IntPtr lpcbSecurityDescriptor,
             IntPtr lpftLastWriteTime);
     }
 }
